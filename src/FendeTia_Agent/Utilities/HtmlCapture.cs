@@ -117,11 +117,19 @@ namespace Lorvolin.LuminousPlanner.Agent.Utilities
         /// </summary>
         private async void Initialize()
         {
-            // NOTE OutOfMemoryExceptionの原因の1つ
-            // Cacheフォルダを共有すると大量の画像が保持されたままになるっぽい対応としてWebViewのキャッシュ保存場所を作業フォルダにする
-            var folder = StorageManager.Instance.GetSubFolder("WebViewCache");
-            var environment = await CoreWebView2Environment.CreateAsync(null, folder, null);
-            await _browser.EnsureCoreWebView2Async(environment);
+            try
+            {
+                // NOTE OutOfMemoryExceptionの原因の1つ
+                // Cacheフォルダを共有すると大量の画像が保持されたままになるっぽい対応としてWebViewのキャッシュ保存場所を作業フォルダにする
+                var folder = StorageManager.Instance.GetSubFolder("WebViewCache");
+                var environment = await CoreWebView2Environment.CreateAsync(null, folder, null);
+                await _browser.EnsureCoreWebView2Async(environment);
+            }
+            catch (Exception ex)
+            {
+                Logger.GetLogger().Error("WebView2の初期化に失敗しました。", ex);
+                _isCompleted = true;
+            }
         }
 
         /// <summary>
