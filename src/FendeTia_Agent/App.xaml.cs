@@ -98,9 +98,9 @@ namespace Lorvolin.LuminousPlanner.Agent
             };
 
             // HTML2Bitmapコマンド
-            gateway.Html2BitmapRequested += (sender, variable) =>
+            gateway.Html2BitmapRequested += (sender, parameter) =>
             {
-                Html2BitmapCommandHandler.OnRequested(gateway, variable);
+                Html2BitmapCommandHandler.OnRequested(gateway, parameter);
             };
 
             return true;
