@@ -211,7 +211,7 @@ namespace Lorvolin.LuminousPlanner.Agent.Utilities
                 };
 
                 var base64Data = await _browser.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", data.ToString(Newtonsoft.Json.Formatting.None));
-                var captureImage = (string)((dynamic)JObject.Parse(base64Data)).data;
+                var captureImage = (string)JObject.Parse(base64Data)["data"];
 
                 // Base64から画像生成
                 using (var destImage = new Bitmap(contentSize.Width, contentSize.Height))
